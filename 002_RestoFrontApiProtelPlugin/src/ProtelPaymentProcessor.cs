@@ -6,7 +6,6 @@ using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Data.View;
 using Resto.Front.Api.Exceptions;
-using Resto.Front.Api.Extensions;
 using Resto.Front.Api.ProtelPlugin.Properties;
 using Resto.Front.Api.UI;
 using System;

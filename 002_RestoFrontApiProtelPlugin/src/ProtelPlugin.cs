@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using Resto.Front.Api.Attributes;
-using Resto.Front.Api.Attributes.JetBrains;
 using Resto.Front.Api.UI;
 using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.Data.Cheques;
