@@ -76,7 +76,7 @@ namespace Protel
             var data = response.Remove(0, response.IndexOf("\r\n\r\n")).TrimStart('\r', '\n', ' ');
             // Skip(1) drops the status line. Each remaining line keeps only the text between its
             // first and second colon as the value.
-            var headdata = head.Split(new[] { Environment.NewLine }, StringSplitOptions.None).Skip(1).Select(a => new
+            var headdata = head.Split(new[] { "\r\n" }, StringSplitOptions.None).Skip(1).Select(a => new
             {
                 header = a.Split(':')[0],
                 value = a.Split(':')[1].TrimStart()
