@@ -290,8 +290,9 @@ namespace Resto.Front.Api.ProtelPlugin
                         reservation.Departure,
                         reservation.Blocked);
                     PluginContext.Log.Info(xml);
-                    // The slip is built here but never printed or shown.
+                    // The slip is printed on the receipt printer that the button hands in.
                     receiptSlip.Doc = new XElement("doc", new XElement("center", xml));
+                    rp.Print(receiptSlip);
                 }
                 catch (PaymentActionFailedException)
                 {
