@@ -17,7 +17,7 @@ namespace ProtelPlugin.Tests
         [Fact]
         public void EachTaxCategoryKeepsItsOwnNumberAlsoAfterARestart()
         {
-            Assert.NotNull(Front.Till);
+            Assert.NotNull(Front.Till); // the till and the plug-in first, as in the till
             Guid first = Guid.NewGuid(), second = Guid.NewGuid();
             var code = TaxHelper.GetTaxClassification(first, Plugin._storage);
             Assert.NotEqual(code, TaxHelper.GetTaxClassification(second, Plugin._storage));
