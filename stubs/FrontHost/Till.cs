@@ -32,11 +32,13 @@ namespace FrontHost
         private readonly Dictionary<Guid, PaymentData> _paymentData = new Dictionary<Guid, PaymentData>();
 
         public static readonly Tax Drinks = new Tax(), Food = new Tax();
+        // 1 Coffee, 2 Tea; Kitchen: 10 Soup, 11 Steak, and inside it Pizza: 20 Margherita, 21 Diavola;
+        // Extras (modifiers): 30 Milk, 31 Cheese.
         public readonly Group Menu = new Group(
-            new[] { new Product("1", "Coffee", 3.00m, Drinks), new Product("2", "Tea", 2.50m, Drinks) },
-            new Group(new[] { new Product("10", "Soup", 6.00m, Food), new Product("11", "Steak", 18.00m, Food) },
-                new Group(new[] { new Product("20", "Margherita", 9.00m, Food), new Product("21", "Diavola", 11.00m, Food) })),
-            new Group(new[] { new Product("30", "Milk", 0.50m, Drinks), new Product("31", "Cheese", 1.50m, Food) }));
+            new[] { new Product("1", 3.00m, Drinks), new Product("2", 2.50m, Drinks) },
+            new Group(new[] { new Product("10", 6.00m, Food), new Product("11", 18.00m, Food) },
+                new Group(new[] { new Product("20", 9.00m, Food), new Product("21", 11.00m, Food) })),
+            new Group(new[] { new Product("30", 0.50m, Drinks), new Product("31", 1.50m, Food) }));
         public readonly List<PaymentType> PaymentTypes = new List<PaymentType>
         {
             new PaymentType("Наличные", PaymentTypeKind.Cash), new PaymentType("Bonus", PaymentTypeKind.Bonus), new PaymentType("Protel", PaymentTypeKind.External, "Protel")
@@ -246,17 +248,15 @@ namespace FrontHost
 
     public sealed class Product : IProduct
     {
-        public Product(string number, string name, decimal price, Tax tax)
+        public Product(string number, decimal price, Tax tax)
         {
             Number = number;
-            Name = name;
             Price = price;
             TaxCategory = tax;
         }
 
         public Guid Id { get; } = Guid.NewGuid();
         public string Number { get; }
-        public string Name { get; }
         public decimal Price { get; }
         public ITaxCategory TaxCategory { get; }
     }
