@@ -14,10 +14,13 @@ namespace ProtelPlugin.Tests
     /// <summary>Job 9: the tax classification store.</summary>
     public class StoreTests
     {
+        // The till and the plug-in first, as in the till: Mono starts the plug-in's statics when it
+        // compiles a method that names them, before that method runs.
+        public StoreTests() => Assert.NotNull(Front.Till);
+
         [Fact]
         public void EachTaxCategoryKeepsItsOwnNumberAlsoAfterARestart()
         {
-            Assert.NotNull(Front.Till); // the till and the plug-in first, as in the till
             Guid first = Guid.NewGuid(), second = Guid.NewGuid();
             var code = TaxHelper.GetTaxClassification(first, Plugin._storage);
             Assert.NotEqual(code, TaxHelper.GetTaxClassification(second, Plugin._storage));
