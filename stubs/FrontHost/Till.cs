@@ -131,7 +131,7 @@ namespace FrontHost
         private OrderItem Item(string text)
         {
             var parts = text.Split('+');
-            var modifiers = parts.Skip(1).Select(a => new Line(Product(a), Product(a).Price)).ToList();
+            var modifiers = parts.Skip(1).Select(Product).Select(a => new Line(a, a.Price)).ToList();
             var halves = parts[0].Split('/').Select(Product).ToList();
             if (halves.Count == 1)
                 return new Line(halves[0], halves[0].Price, modifiers);

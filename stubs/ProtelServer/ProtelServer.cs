@@ -16,7 +16,7 @@ using Protel;
 
 namespace ProtelServer
 {
-    public sealed class Server : IDisposable
+    public sealed class Server
     {
         private static readonly XmlSerializer ReservationSerializer = new XmlSerializer(typeof(ReservationRequest));
         private static readonly XmlSerializer InvoiceSerializer = new XmlSerializer(typeof(InvoiceRequest));
@@ -41,25 +41,18 @@ namespace ProtelServer
             Thread.Sleep(Timeout.Infinite);
         }
 
-        public void Dispose() => _listener.Stop();
-
         /// <summary>Serves one connection at a time, each for as many requests as the client sends.</summary>
         private void Serve()
         {
-            try
+            while (true)
             {
-                while (true)
+                using (var client = _listener.AcceptTcpClient())
+                using (var stream = client.GetStream())
                 {
-                    using (var client = _listener.AcceptTcpClient())
-                    using (var stream = client.GetStream())
-                    {
-                        try { while (Answer(stream)) { } }
-                        catch (IOException) { }
-                    }
+                    try { while (Answer(stream)) { } }
+                    catch (IOException) { }
                 }
             }
-            catch (SocketException) { } // the listener was stopped
-            catch (ObjectDisposedException) { }
         }
 
         private bool Answer(Stream stream)
