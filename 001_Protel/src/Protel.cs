@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 
 namespace Protel
@@ -41,8 +42,16 @@ namespace Protel
                 OnLog(data);
                 Sock.Send(Encoding.UTF8.GetBytes(data));
                 var buffer = new byte[1000];
-                Sock.Receive(buffer);
-                var response = Encoding.UTF8.GetString(buffer);
+                var received = new MemoryStream();
+                int count;
+                // A reply may be longer than the buffer and come in several pieces, so receiving goes
+                // on until it is complete or the server closes the connection.
+                do
+                {
+                    count = Sock.Receive(buffer);
+                    received.Write(buffer, 0, count);
+                } while (count > 0 && !IsComplete(received.ToArray()));
+                var response = Encoding.UTF8.GetString(received.ToArray());
                 OnLog(response);
 
                 return response;
@@ -51,6 +60,19 @@ namespace Protel
             {
                 throw;
             }
+        }
+
+        /// <summary>
+        /// True once the reply holds its header block and as many body bytes as its Content-length
+        /// gives; a reply without that header is taken as it is.
+        /// </summary>
+        private static bool IsComplete(byte[] reply)
+        {
+            var text = Encoding.ASCII.GetString(reply);
+            var end = text.IndexOf("\r\n\r\n");
+            if (end < 0) return false;
+            var length = Regex.Match(text.Substring(0, end), @"Content-length:\s*(\d+)");
+            return !length.Success || reply.Length - end - 4 >= int.Parse(length.Groups[1].Value);
         }
 
         private static Response Send(string method, Body body, string Transaction = "1")
@@ -89,9 +111,7 @@ namespace Protel
             resp.Success = headdata.FirstOrDefault(a => a.header == "Success")?.value;
 
 
-            // The receive buffer is zero-filled past the received bytes, and those zeros decode as
-            // '\0' characters. A reply holding only headers and padding therefore has no body to
-            // deserialize.
+            // A reply holding only headers has no body to deserialize.
             if (!string.IsNullOrWhiteSpace(data.Trim('\0')))
             {
                 // The reply body is read with the same serializer as the request, so a reply is

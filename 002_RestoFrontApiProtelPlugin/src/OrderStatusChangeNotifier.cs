@@ -57,7 +57,7 @@ namespace Resto.Front.Api.ProtelPlugin
 
                 // A deleted order that carries a payment of this plugin's own type is skipped
                 // here; only orders without such a payment are reopened below.
-                if (order.Payments.ToList().Exists(a => a.Type.Id == type.Id))
+                if (order.Payments.ToList().Exists(a => a.Type.Id == type?.Id))
                     return;
 
                 var revenues = ProtelPlugin.Revenues(order);

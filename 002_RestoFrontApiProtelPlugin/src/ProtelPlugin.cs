@@ -60,8 +60,8 @@ namespace Resto.Front.Api.ProtelPlugin
                 var paymentProcessor = new ProtelPaymentProcessor();
                 Protel.Protel.OnLog = e => PluginContext.Log.Info(e);
                 this._subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(paymentProcessor));
-                // Null when no active payment type belongs to this processor; CheckOrder reads
-                // _paymentType.Id and would then throw, which its catch only logs.
+                // Null when no active payment type belongs to this processor; then no payment is of
+                // its type, and CheckOrder skips no order as paid with Protel.
                 this._paymentType = PluginContext.Operations.GetActivePaymentTypes(paymentProcessor.PaymentSystemKey)
                     .FirstOrDefault();
                 if (this._paymentType != null) 
@@ -125,7 +125,7 @@ namespace Resto.Front.Api.ProtelPlugin
                     var payments = order.Payments.ToList();
                     // An order already paid with this plugin's own payment type is skipped, so it
                     // is not posted as an invoice a second time.
-                    if (payments.Exists(a => a.Type.Id == _paymentType.Id))
+                    if (payments.Exists(a => a.Type.Id == _paymentType?.Id))
                     {
                         return null;
                     }

@@ -234,7 +234,7 @@ namespace FrontHost
         }
 
         public void Print(ReceiptSlip slip) => Output.WriteLine("--- slip ---\n{0}\n------------", slip.Doc.Value);
-        public void Info(string message) => Output.WriteLine("log: {0}", message.TrimEnd('\0'));
+        public void Info(string message) => Output.WriteLine("log: {0}", message);
         public void InfoFormat(string format, params object[] args) => Info(string.Format(format, args));
         public void Warn(string message) => Info("warning: " + message);
         public void Error(string message) => Info("error: " + message);

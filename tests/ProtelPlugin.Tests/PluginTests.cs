@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using FrontHost;
 using Protel;
 using Resto.Front.Api;
@@ -144,6 +145,27 @@ namespace ProtelPlugin.Tests
             {
                 var output = Front.Run($"delete {old.Number}");
                 Assert.Equal(1, output.Split(new[] { "POST ReOpenInvoice" }, StringSplitOptions.None).Length - 1);
+            }
+        }
+
+        [Fact]
+        public void WithNoActiveProtelPaymentTypeOrdersPaidOtherwiseAreStillPostedAndReversed()
+        {
+            var protel = Till.PaymentTypes[2];
+            Till.PaymentTypes.Remove(protel);
+            try
+            {
+                using (new Plugin())
+                {
+                    var order = Front.NewOrder("2");
+                    var output = Front.Run($"pay {order.Number} cash 5") + Front.Run($"delete {order.Number}");
+                    // Posted and reversed by both the till's plug-in and this one.
+                    Assert.Equal((2, 2), (Regex.Matches(output, "POST CloseInvoice").Count, Regex.Matches(output, "POST ReOpenInvoice").Count));
+                }
+            }
+            finally
+            {
+                Till.PaymentTypes.Insert(2, protel);
             }
         }
 

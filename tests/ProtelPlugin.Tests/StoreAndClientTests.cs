@@ -52,7 +52,8 @@ namespace ProtelPlugin.Tests
         [Fact]
         public void FindsEveryGuestOfARoomAndNoneOfAnEmptyOne()
         {
-            Assert.Equal(new[] { "Anna", "Jonas" }, global::Protel.Protel.FindReservationbyRoom(101).Select(a => a.FirstName));
+            // Three guests make a reply of more than 1000 bytes; the next call still reads its own.
+            Assert.Equal(new[] { "Anna", "Jonas", "Mia" }, global::Protel.Protel.FindReservationbyRoom(101).Select(a => a.FirstName));
             Assert.Null(global::Protel.Protel.FindReservationbyRoom(999));
         }
 
