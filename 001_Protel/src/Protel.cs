@@ -176,7 +176,8 @@ namespace Protel
                 Items = items.ToArray(),
                 Outlet = outlet,
                 Creation = DateTime.Now.ToString("yyyyMMddHHmmss"),
-                User = user
+                User = user,
+                Invoice = tid
             };
 
             return Send("CloseInvoice", req, DateTime.Now.ToString("HHmmssfff"));
@@ -210,7 +211,8 @@ namespace Protel
                 Items = items.ToArray(),
                 Outlet = outlet,
                 Creation = DateTime.Now.ToString("yyyyMMddHHmmss"),
-                User = user
+                User = user,
+                Invoice = tid
             };
 
             return Send("ReOpenInvoice", req, DateTime.Now.ToString("HHmmssfff"));

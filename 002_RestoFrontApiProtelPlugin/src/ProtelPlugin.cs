@@ -270,13 +270,17 @@ namespace Resto.Front.Api.ProtelPlugin
                 try
                 {
                     PluginContext.Log.InfoFormat("Room is {0}", result.Number);
-                    // If no reservation is found, the chooser gets an empty list.
+                    // If no reservation is found, the cashier is told so, as when paying.
                     var reservations = Protel.Protel.FindReservationbyRoom(result.Number);
+                    if (reservations == null || reservations.Count() == 0)
+                        throw new PaymentActionFailedException("There is no such room");
                     var items = reservations.Select(a => a.FirstName + " " + a.LastName).ToArray();
                     var index = viewManager.ShowChooserPopup(Properties.Settings.Default.ChooseGuestText,
                         items);
 
-                    // Uses the chooser's returned index directly with no range check.
+                    // A negative index means the cashier dismissed the chooser.
+                    if (index < 0)
+                        throw new PaymentActionFailedException("Guest is not selected");
                     var reservation = reservations[index];
                     PluginContext.Log.InfoFormat("Res no is {0}" , reservation.ResNo);
 

@@ -10,9 +10,22 @@ namespace Resto.Front.Api.ProtelPlugin.Storage
 {
     internal class DataContext : System.Data.Linq.DataContext
     {
+        private readonly SqlCeConnection _connection;
+
         public DataContext(SqlCeConnection fileOrServerOrConnection)
             : base(fileOrServerOrConnection)
         {
+            _connection = fileOrServerOrConnection;
+        }
+
+        /// <summary>
+        /// The base class leaves a connection it was handed undisposed; each context here gets one
+        /// of its own, so it is disposed with the context.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(disposing);
+            if (disposing) _connection.Dispose();
         }
 
         private static ILog Log
