@@ -112,7 +112,7 @@ namespace Protel
 
 
             // A reply holding only headers has no body to deserialize.
-            if (!string.IsNullOrWhiteSpace(data.Trim('\0')))
+            if (!string.IsNullOrWhiteSpace(data))
             {
                 // The reply body is read with the same serializer as the request, so a reply is
                 // parsed into the same request type that was sent.
