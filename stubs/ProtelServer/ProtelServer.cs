@@ -1,5 +1,5 @@
 // Stand-in of the Protel hotel system's interface server, which is not to be had here: written from
-// what 001_Protel sends and reads. It keeps the reservations of a data file in memory, serves
+// what the Protel client sends and reads. It keeps the reservations of a data file in memory, serves
 // FindReservationByRoom, CloseInvoice and ReOpenInvoice on 127.0.0.1, and prints a line a request.
 using System;
 using System.Collections.Generic;
