@@ -37,29 +37,22 @@ namespace Protel
 
         private static string SendData(string data)
         {
-            try
+            OnLog(data);
+            Sock.Send(Encoding.UTF8.GetBytes(data));
+            var buffer = new byte[1000];
+            var received = new MemoryStream();
+            int count;
+            // A reply may be longer than the buffer and come in several pieces, so receiving goes
+            // on until it is complete or the server closes the connection.
+            do
             {
-                OnLog(data);
-                Sock.Send(Encoding.UTF8.GetBytes(data));
-                var buffer = new byte[1000];
-                var received = new MemoryStream();
-                int count;
-                // A reply may be longer than the buffer and come in several pieces, so receiving goes
-                // on until it is complete or the server closes the connection.
-                do
-                {
-                    count = Sock.Receive(buffer);
-                    received.Write(buffer, 0, count);
-                } while (count > 0 && !IsComplete(received.ToArray()));
-                var response = Encoding.UTF8.GetString(received.ToArray());
-                OnLog(response);
+                count = Sock.Receive(buffer);
+                received.Write(buffer, 0, count);
+            } while (count > 0 && !IsComplete(received.ToArray()));
+            var response = Encoding.UTF8.GetString(received.ToArray());
+            OnLog(response);
 
-                return response;
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            return response;
         }
 
         /// <summary>
@@ -75,22 +68,22 @@ namespace Protel
             return !length.Success || reply.Length - end - 4 >= int.Parse(length.Groups[1].Value);
         }
 
-        private static Response Send(string method, Body body, string Transaction = "1")
+        private static Response Send(string method, Body body, string transaction = "1")
         {
-            XmlSerializer s = null;
+            XmlSerializer serializer = null;
 
             // Only these two body types get a serializer.
-            if (body is ReservationRequest) s = new XmlSerializer(typeof(ReservationRequest));
-            if (body is InvoiceRequest) s = new XmlSerializer(typeof(InvoiceRequest));
-            StringBuilder stringWriter = new StringBuilder();
-            s.Serialize(new StringWriter(stringWriter), body);
-            var content = stringWriter.ToString();
+            if (body is ReservationRequest) serializer = new XmlSerializer(typeof(ReservationRequest));
+            if (body is InvoiceRequest) serializer = new XmlSerializer(typeof(InvoiceRequest));
+            StringBuilder builder = new StringBuilder();
+            serializer.Serialize(new StringWriter(builder), body);
+            var content = builder.ToString();
 
             // Content-length counts UTF-8 bytes, not characters. For example, "ü" adds 2 to the
             // length but only 1 to content.Length.
-            var contentLength = UTF8Encoding.UTF8.GetBytes(content).Length;
+            var contentLength = Encoding.UTF8.GetBytes(content).Length;
 
-            var response = SendData($"POST {method} HTTP/1.1\r\nTransaction: {Transaction}\r\nContent-length: {contentLength}\r\n\r\n{content}");
+            var response = SendData($"POST {method} HTTP/1.1\r\nTransaction: {transaction}\r\nContent-length: {contentLength}\r\n\r\n{content}");
 
             // The header block ends at the first blank line (CRLF CRLF), and everything after it
             // is the XML body.
@@ -98,17 +91,17 @@ namespace Protel
             var data = response.Remove(0, response.IndexOf("\r\n\r\n")).TrimStart('\r', '\n', ' ');
             // Skip(1) drops the status line. Each remaining line keeps only the text between its
             // first and second colon as the value.
-            var headdata = head.Split(new[] { "\r\n" }, StringSplitOptions.None).Skip(1).Select(a => new
+            var headers = head.Split(new[] { "\r\n" }, StringSplitOptions.None).Skip(1).Select(a => new
             {
                 header = a.Split(':')[0],
                 value = a.Split(':')[1].TrimStart()
             }).ToList();
 
             Response resp = new Response();
-            resp.Contentlength = headdata.FirstOrDefault(a => a.header == "Content-length")?.value;
-            resp.Transaction = headdata.FirstOrDefault(a => a.header == "Transaction")?.value;
-            resp.TransactionSource = headdata.FirstOrDefault(a => a.header == "TransactionSource")?.value;
-            resp.Success = headdata.FirstOrDefault(a => a.header == "Success")?.value;
+            resp.Contentlength = headers.FirstOrDefault(a => a.header == "Content-length")?.value;
+            resp.Transaction = headers.FirstOrDefault(a => a.header == "Transaction")?.value;
+            resp.TransactionSource = headers.FirstOrDefault(a => a.header == "TransactionSource")?.value;
+            resp.Success = headers.FirstOrDefault(a => a.header == "Success")?.value;
 
 
             // A reply holding only headers has no body to deserialize.
@@ -116,7 +109,7 @@ namespace Protel
             {
                 // The reply body is read with the same serializer as the request, so a reply is
                 // parsed into the same request type that was sent.
-                resp.Body = s.Deserialize(new StringReader(data)) as Body;
+                resp.Body = serializer.Deserialize(new StringReader(data)) as Body;
             }
 
 
@@ -135,26 +128,25 @@ namespace Protel
             var resp = Send("FindReservationByRoom", req, DateTime.Now.ToString("HHmmssfff"));
             // The server signals success with a Success header of "0". Any other value, or a
             // missing body, ends in the exception below.
-            if (resp?.Success == "0")
+            if (resp.Success == "0")
             {
-                if (resp?.Body != null)
+                if (resp.Body != null)
                 {
-                    var r = resp?.Body as ReservationRequest;
-                    return r.Reservation;
+                    return ((ReservationRequest)resp.Body).Reservation;
                 }
             }
 
             // The message is the server's Errortext when one was parsed, otherwise "Error".
-            throw new Exception((resp?.Body as ReservationRequest)?.Error ?? "Error");
+            throw new Exception((resp.Body as ReservationRequest)?.Error ?? "Error");
         }
 
         /// <summary>
         /// Closes an invoice for an outlet and user, sending all revenues plus either a reservation
         /// charge or the given payments.
         /// </summary>
-        public static Response CloseInvoice(string outlet, string user, string tid, string resNo, List<Revenue> revenues, List<Payment> payments = null)
+        public static Response CloseInvoice(string outlet, string user, string invoice, string resNo, List<Revenue> revenues, List<Payment> payments = null)
         {
-            var p = new Payment
+            var charge = new Payment
             {
                 TotalAmount = revenues.Sum(a => a.TotalAmount),
                 ResNo = resNo
@@ -166,7 +158,7 @@ namespace Protel
             // reservation, and the payments list is ignored. Without one, the given payments are
             // sent, or none at all if the list is null.
             if (resNo != null)
-                items.Add( p);
+                items.Add(charge);
             else
                 if (payments!=null)
                 items.AddRange(payments);
@@ -177,7 +169,7 @@ namespace Protel
                 Outlet = outlet,
                 Creation = DateTime.Now.ToString("yyyyMMddHHmmss"),
                 User = user,
-                Invoice = tid
+                Invoice = invoice
             };
 
             return Send("CloseInvoice", req, DateTime.Now.ToString("HHmmssfff"));
@@ -188,11 +180,11 @@ namespace Protel
         /// Reverses a closed invoice, using the same item rules as CloseInvoice but with the
         /// reservation charge negated.
         /// </summary>
-        public static Response Reopen(string outlet, string user, string tid, string resNo, List<Revenue> revenues, List<Payment> payments=null)
+        public static Response Reopen(string outlet, string user, string invoice, string resNo, List<Revenue> revenues, List<Payment> payments=null)
         {
             // Reopening posts the revenue total negated. For example, revenues of 12.50 and 7.50
             // give a payment of -20.00 on the reservation.
-            var p = new Payment
+            var charge = new Payment
             {
                 TotalAmount =-revenues.Sum(a => a.TotalAmount),
                 ResNo = resNo
@@ -201,7 +193,7 @@ namespace Protel
             List<Item> items = new List<Item>();
             items.AddRange(revenues);
             if (resNo != null)
-                items.Add( p);
+                items.Add(charge);
             else
                 if (payments!=null)
                 items.AddRange(payments);
@@ -212,7 +204,7 @@ namespace Protel
                 Outlet = outlet,
                 Creation = DateTime.Now.ToString("yyyyMMddHHmmss"),
                 User = user,
-                Invoice = tid
+                Invoice = invoice
             };
 
             return Send("ReOpenInvoice", req, DateTime.Now.ToString("HHmmssfff"));
