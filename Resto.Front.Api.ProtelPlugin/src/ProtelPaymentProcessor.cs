@@ -66,13 +66,13 @@ namespace Resto.Front.Api.ProtelPlugin
         {
             // Cancelling the dialog yields null, which ends in the RoomNumberNotEntered failure in
             // the else branch.
-            var NUMBER = viewManager.ShowInputDialog(Settings.Default.EnterRoolNumberText, InputDialogTypes.PositiveNumber) as NumberInputDialogResult;
-            if (NUMBER != null)
+            var result = viewManager.ShowInputDialog(Settings.Default.EnterRoolNumberText, InputDialogTypes.PositiveNumber) as NumberInputDialogResult;
+            if (result != null)
             {
                 try
                 {
-                    PluginContext.Log.InfoFormat("Room is {0}", NUMBER.Number);
-                    Reservation[] reservations = Protel.Protel.FindReservationbyRoom(NUMBER.Number);
+                    PluginContext.Log.InfoFormat("Room is {0}", result.Number);
+                    Reservation[] reservations = Protel.Protel.FindReservationbyRoom(result.Number);
 
                     // An empty or null lookup means the room has no reservation, and payment
                     // collection stops with a cashier-visible error.
@@ -83,18 +83,18 @@ namespace Resto.Front.Api.ProtelPlugin
 
                     // The popup returns the index into names, which matches the order of
                     // reservations; a negative value means the cashier dismissed it.
-                    int NUMBERRESERVATION = viewManager.ShowChooserPopup(Settings.Default.ChooseGuestText, names);
+                    int index = viewManager.ShowChooserPopup(Settings.Default.ChooseGuestText, names);
 
-                    if (NUMBERRESERVATION < 0)
+                    if (index < 0)
                         throw new PaymentActionFailedException("Guest is not selected");
 
-                    var s = reservations[NUMBERRESERVATION].ResNo;
+                    var resNo = reservations[index].ResNo;
 
-                    PluginContext.Log.InfoFormat("Res no is {0}", s);
+                    PluginContext.Log.InfoFormat("Res no is {0}", resNo);
 
                     // The chosen reservation is stored so that Pay and ReturnPayment can read its
                     // ResNo later.
-                    context.SetRollbackData(reservations[NUMBERRESERVATION]);
+                    context.SetRollbackData(reservations[index]);
                 }
                 catch (PaymentActionFailedException)
                 {
@@ -130,9 +130,9 @@ namespace Resto.Front.Api.ProtelPlugin
                     {
                         reservation = reservationNew;
                         var slip = new ReceiptSlip();
-                        string s = string.Format("First name {0}\nLast name {1}\nBalance: {2}\nArrival: {3}\nCredit limit: {4}\nDeparture: {5}\nBlocked: {6}\nRoom: {7}", reservation.FirstName, reservation.LastName, reservation.Balance, reservation.Arrival, reservation.CreditLimit, reservation.Departure, reservation.Blocked, reservation.Room);
-                        PluginContext.Log.Info(s);
-                        slip.Doc = new XElement("doc", new XElement("center", s));
+                        string slipText = string.Format("First name {0}\nLast name {1}\nBalance: {2}\nArrival: {3}\nCredit limit: {4}\nDeparture: {5}\nBlocked: {6}\nRoom: {7}", reservation.FirstName, reservation.LastName, reservation.Balance, reservation.Arrival, reservation.CreditLimit, reservation.Departure, reservation.Blocked, reservation.Room);
+                        PluginContext.Log.Info(slipText);
+                        slip.Doc = new XElement("doc", new XElement("center", slipText));
                         printer.Print(slip);
                     }
                 }
@@ -141,7 +141,6 @@ namespace Resto.Front.Api.ProtelPlugin
                     PluginContext.Log.Error(e.ToString());
                 }
 
-                var c = PluginContext.Operations.GetProductCategories();
                 var revenues = ProtelPlugin.Revenues(order);
 
                 // The hotel system reports success as the string "0"; any other value fails the

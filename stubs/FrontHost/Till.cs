@@ -192,7 +192,6 @@ namespace FrontHost
         public IReadOnlyList<IPaymentType> GetPaymentTypes() => PaymentTypes;
         public IDisposable AddButtonToPluginsMenu(string caption, Action<Tuple<IViewManager, IReceiptPrinter>> callback) => Add(PluginsMenu, Tuple.Create(caption, callback));
         public IHierarchicalMenu GetHierarchicalMenu() => Menu;
-        public IReadOnlyList<IProductCategory> GetProductCategories() => new IProductCategory[0];
         public IOrder GetOrderById(Guid orderId) => Orders.Single(a => a.Id == orderId);
         public IReadOnlyList<IOrder> GetOrders(bool excludeDeleted, bool excludeClosed) =>
             Orders.Where(a => !(excludeDeleted && a.Status == OrderStatus.Deleted) && !(excludeClosed && a.Status == OrderStatus.Closed)).ToList();

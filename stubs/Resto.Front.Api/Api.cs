@@ -62,7 +62,6 @@ namespace Resto.Front.Api
         IReadOnlyList<IPaymentType> GetPaymentTypes();
         IDisposable AddButtonToPluginsMenu(string caption, Action<Tuple<IViewManager, IReceiptPrinter>> callback);
         IHierarchicalMenu GetHierarchicalMenu();
-        IReadOnlyList<IProductCategory> GetProductCategories();
         IOrder GetOrderById(Guid orderId);
         IReadOnlyList<IOrder> GetOrders(bool excludeDeleted, bool excludeClosed);
         ICredentials AuthenticateByPin(string pin);
@@ -190,10 +189,6 @@ namespace Resto.Front.Api.Data.Assortment
     {
         IReadOnlyList<IProduct> GetChildProducts();
         IReadOnlyList<IProductGroup> GetChildGroups();
-    }
-
-    public interface IProductCategory
-    {
     }
 
     public interface IHierarchicalMenu
