@@ -16,14 +16,14 @@ namespace Resto.Front.Api.ProtelPlugin
     internal sealed class OrderStatusChangeNotifier : IDisposable, IObserver<EntityChangedEventArgs<IOrder>>
     {
         private readonly IDisposable subscription;
-        private IPaymentType type;
+        private IPaymentType paymentType;
 
         private HashSet<Guid> closedOrderIds;
         private readonly HashSet<Guid> deletedOrderIds;
 
-        public OrderStatusChangeNotifier(IObservable<EntityChangedEventArgs<IOrder>> orderChanges, IPaymentType type)
+        public OrderStatusChangeNotifier(IObservable<EntityChangedEventArgs<IOrder>> orderChanges, IPaymentType paymentType)
         {
-            this.type = type;
+            this.paymentType = paymentType;
             try
             {
                 if (orderChanges == null)
@@ -57,17 +57,17 @@ namespace Resto.Front.Api.ProtelPlugin
 
                 // A deleted order that carries a payment of this plugin's own type is skipped
                 // here; only orders without such a payment are reopened below.
-                if (order.Payments.ToList().Exists(a => a.Type.Id == type?.Id))
+                if (order.Payments.ToList().Exists(a => a.Type.Id == paymentType?.Id))
                     return;
 
                 var revenues = ProtelPlugin.Revenues(order);
 
-                var protelInvoices = order.Payments.ToList();
+                var orderPayments = order.Payments.ToList();
 
                 List<Payment> payments = new List<Payment>();
-                List<IPaymentType> paymentList = PluginContext.Operations.GetPaymentTypes().ToList();
+                List<IPaymentType> paymentTypes = PluginContext.Operations.GetPaymentTypes().ToList();
 
-                foreach (var pay in protelInvoices)
+                foreach (var pay in orderPayments)
                 {
                     decimal sum = pay.Sum;
                     // A cash payment larger than the order total is capped at ResultSum, since the
@@ -78,7 +78,7 @@ namespace Resto.Front.Api.ProtelPlugin
 
                     payments.Add(new Payment()
                     {
-                        _Payment = (paymentList.FindIndex(a => a.Id == pay.Type.Id) + 1).ToString(),
+                        _Payment = (paymentTypes.FindIndex(a => a.Id == pay.Type.Id) + 1).ToString(),
                         TotalAmount = sum,
                         Comment = pay.Type.Name.Replace("Наличные", "Cash"),
                     });

@@ -137,15 +137,14 @@ namespace Resto.Front.Api.ProtelPlugin
                         return null;
                     }
                     var payTypes = PluginContext.Operations.GetPaymentTypes().ToList();
-                    var orderPayments = payments;
                     var pays = new List<Protel.Payment>();
 
-                    foreach (var pay in orderPayments)
+                    foreach (var pay in payments)
                     {
                         var bonus = pay.Sum;
                         // Total of all non-bonus payments, used to cap a bonus so the posted
                         // payments do not exceed the order total.
-                        var sum = orderPayments
+                        var sum = payments
                             .Where(a => a.Type.Kind != PaymentTypeKind.Bonus)
                             .Sum(a => a.Sum);
                         // Example: ResultSum 100, cash 80, bonus 30 gives a bonus of 100 - 80 =
@@ -182,26 +181,24 @@ namespace Resto.Front.Api.ProtelPlugin
             {
                 foreach (var item in items)
                 {
-                    if (item is IOrderProductItem)
+                    if (item is IOrderProductItem orderItem)
                     {
-                        var orderItem = (item as IOrderProductItem);
                         foreach (var modifier in orderItem.AssignedModifiers)
                         {
-                            var revenue1 = GetRevenue(modifier.ResultSum, modifier.Product.Id,
+                            var modifierRevenue = GetRevenue(modifier.ResultSum, modifier.Product.Id,
                                 modifier.Product.Number, orderItem.Product.TaxCategory.Id);
-                            revenues.Add(revenue1);
+                            revenues.Add(modifierRevenue);
                         }
                         // The modifiers' sums are posted on their own lines, before the item line.
                         var revenue = GetRevenue(orderItem.ResultSum, orderItem.Product.Id, orderItem.Product.Number,
                             orderItem.Product.TaxCategory.Id);
                         revenues.Add(revenue);
                     }
-                    else if (item is IOrderCompoundItem)
+                    else if (item is IOrderCompoundItem compoundItem)
                     {
-                        var orderItem = (item as IOrderCompoundItem);
-                        if (orderItem.CommonModifiers != null)
+                        if (compoundItem.CommonModifiers != null)
                         {
-                            foreach (var modifier in orderItem.CommonModifiers)
+                            foreach (var modifier in compoundItem.CommonModifiers)
                             {
                                 var revenue = GetRevenue(modifier.ResultSum, modifier.Product.Id, modifier.Product.Number,
                                     modifier.Product.TaxCategory.Id);
@@ -209,11 +206,11 @@ namespace Resto.Front.Api.ProtelPlugin
                             }
                         }
 
-                        AddRevenues(revenues, orderItem.PrimaryComponent);
+                        AddRevenues(revenues, compoundItem.PrimaryComponent);
 
-                        if (orderItem.SecondaryComponent != null)
+                        if (compoundItem.SecondaryComponent != null)
                         {
-                            AddRevenues(revenues, orderItem.SecondaryComponent);
+                            AddRevenues(revenues, compoundItem.SecondaryComponent);
                         }
                     }
                 }
@@ -226,7 +223,7 @@ namespace Resto.Front.Api.ProtelPlugin
         /// A component is posted at its Cost, and its modifiers at their own ResultSum and tax
         /// category.
         /// </summary>
-        private static void AddRevenues(System.Collections.Generic.List<Protel.Revenue> revenues,
+        private static void AddRevenues(List<Protel.Revenue> revenues,
             IOrderCompoundItemComponent item)
         {
             var primaryRevenue = GetRevenue(item.Cost, item.Product.Id, item.Product.Number,
@@ -259,7 +256,7 @@ namespace Resto.Front.Api.ProtelPlugin
             };
         }
 
-        private void ShowBalance(IViewManager viewManager, IReceiptPrinter rp)
+        private void ShowBalance(IViewManager viewManager, IReceiptPrinter printer)
         {
             var result =
                 viewManager.ShowInputDialog(Properties.Settings.Default.EnterRoolNumberText,
@@ -285,7 +282,7 @@ namespace Resto.Front.Api.ProtelPlugin
                     PluginContext.Log.InfoFormat("Res no is {0}" , reservation.ResNo);
 
                     var receiptSlip = new ReceiptSlip();
-                    var xml = string.Format("First name {0}. Last name {1}. Balance: {2}. Arrival: {3}. Credit limit: {4}. Departure: {5}. Blcked: {6}"
+                    var slipText = string.Format("First name {0}. Last name {1}. Balance: {2}. Arrival: {3}. Credit limit: {4}. Departure: {5}. Blcked: {6}"
                         , reservation.FirstName,
                         reservation.LastName,
                         reservation.Balance,
@@ -293,10 +290,10 @@ namespace Resto.Front.Api.ProtelPlugin
                         reservation.CreditLimit,
                         reservation.Departure,
                         reservation.Blocked);
-                    PluginContext.Log.Info(xml);
+                    PluginContext.Log.Info(slipText);
                     // The slip is printed on the receipt printer that the button hands in.
-                    receiptSlip.Doc = new XElement("doc", new XElement("center", xml));
-                    rp.Print(receiptSlip);
+                    receiptSlip.Doc = new XElement("doc", new XElement("center", slipText));
+                    printer.Print(receiptSlip);
                 }
                 catch (PaymentActionFailedException)
                 {
