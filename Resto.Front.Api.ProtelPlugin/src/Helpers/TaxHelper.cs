@@ -1,9 +1,8 @@
 using System;
-using Resto.Front.Api.ProtelPlugin.Properties;
 
 namespace Resto.Front.Api.ProtelPlugin.Helpers
 {
-    internal struct TaxHelper
+    internal static class TaxHelper
     {
 
         /// <summary>
@@ -12,9 +11,7 @@ namespace Resto.Front.Api.ProtelPlugin.Helpers
         /// </summary>
         public static string GetTaxClassification(Guid taxId, Storage.Storage storage)
         {
-            var taxClassification = string.Empty;
-            taxClassification = storage.TryGetOrAddTaxCategoryValueByTaxIdKey(taxId);
-            return taxClassification;
+            return storage.TryGetOrAddTaxCategoryValueByTaxIdKey(taxId);
         }
     }
 }

@@ -12,10 +12,10 @@ namespace Resto.Front.Api.ProtelPlugin.Storage
     {
         private readonly SqlCeConnection _connection;
 
-        public DataContext(SqlCeConnection fileOrServerOrConnection)
-            : base(fileOrServerOrConnection)
+        public DataContext(SqlCeConnection connection)
+            : base(connection)
         {
-            _connection = fileOrServerOrConnection;
+            _connection = connection;
         }
 
         /// <summary>
@@ -94,11 +94,11 @@ namespace Resto.Front.Api.ProtelPlugin.Storage
         {
             ExecuteDatabaseOperation(() =>
             {
-                var categioriesTaxEntity = TryGetTaxCategoryForTaxIdKey(taxEntity.TaxIdKey);
+                var storedTaxEntity = TryGetTaxCategoryForTaxIdKey(taxEntity.TaxIdKey);
                 // A missing row is skipped without notice; Update never inserts.
-                if (categioriesTaxEntity == null) return;
-                categioriesTaxEntity.ExternalTaxId = taxEntity.ExternalTaxId;
-                categioriesTaxEntity.TaxIdKey = taxEntity.TaxIdKey;
+                if (storedTaxEntity == null) return;
+                storedTaxEntity.ExternalTaxId = taxEntity.ExternalTaxId;
+                storedTaxEntity.TaxIdKey = taxEntity.TaxIdKey;
                 SubmitChanges();
             });
         }

@@ -73,7 +73,7 @@ namespace Resto.Front.Api.ProtelPlugin.Storage
             return new DataContext(connection);
         }
 
-        private void RecreateDatabaseAndTryRestoreDatabaseData()
+        private void RecreateDatabase()
         {
             _log.Info("Started restoring DB");
             using (var dataContext = GetDataContext(new SqlCeConnection(_connectionString)))
@@ -84,8 +84,6 @@ namespace Resto.Front.Api.ProtelPlugin.Storage
                 // while it is deleted.
                 dataContext.Connection.Close();
 
-                // Runs only when the file is missing, so no data is restored despite the method's
-                // name.
                 dataContext.DeleteDatabase();
                 dataContext.CreateDatabase();
             }
@@ -99,7 +97,7 @@ namespace Resto.Front.Api.ProtelPlugin.Storage
             // never checked.
             if (!File.Exists(DatabaseFileFullPath))
             {
-                RecreateDatabaseAndTryRestoreDatabaseData();
+                RecreateDatabase();
             }
         }
 
@@ -116,9 +114,9 @@ namespace Resto.Front.Api.ProtelPlugin.Storage
             _log.Info("Db opened");
         }
 
-        internal void AddTaxCategoryToDB(Guid TaxIdKey)
+        internal void AddTaxCategoryToDB(Guid taxIdKey)
         {
-            Insert(new TaxEntity {TaxIdKey = TaxIdKey});
+            Insert(new TaxEntity {TaxIdKey = taxIdKey});
         }
 
         internal void Update(TaxEntity taxEntity)
