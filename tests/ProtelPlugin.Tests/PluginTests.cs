@@ -13,7 +13,10 @@ using Plugin = Resto.Front.Api.ProtelPlugin.ProtelPlugin;
 
 namespace ProtelPlugin.Tests
 {
-    /// <summary>Jobs 1 to 8, through the real plug-in as the till stand-in joins it.</summary>
+    /// <summary>
+    /// Start, payments, refunds, the balance button, posting and reversing orders, through the real
+    /// plug-in as the till stand-in joins it.
+    /// </summary>
     public class PluginTests
     {
         private static readonly Till Till = Front.Till;

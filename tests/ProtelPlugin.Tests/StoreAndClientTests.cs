@@ -11,7 +11,7 @@ using Plugin = Resto.Front.Api.ProtelPlugin.ProtelPlugin;
 
 namespace ProtelPlugin.Tests
 {
-    /// <summary>Job 9: the tax classification store.</summary>
+    /// <summary>The tax classification store.</summary>
     public class StoreTests
     {
         // The till and the plug-in first, as in the till: Mono starts the plug-in's statics when it
@@ -42,7 +42,7 @@ namespace ProtelPlugin.Tests
         }
     }
 
-    /// <summary>Job 10: the Protel client against the server replacement.</summary>
+    /// <summary>The Protel client against the server replacement.</summary>
     public class ProtelClientTests
     {
         private static readonly List<Revenue> Revenues = new List<Revenue> { new Revenue { TotalAmount = 12.50m, Article = "7" } };
