@@ -25,7 +25,7 @@ namespace ProtelPlugin.Tests
 
         static Front()
         {
-            new ProtelServer.Server(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "reservations.xml"), 5029);
+            new ProtelServer.Server(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "reservations.xml"), Settings.Default.Port);
             Till = new Till(new ConsoleView(null, Output), Path.Combine(Path.GetTempPath(), "protel-tests-" + Guid.NewGuid()));
             Till.Start();
             // Under Mono the settings come from the entry program's config, here the test host's,
